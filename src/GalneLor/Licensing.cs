@@ -131,6 +131,7 @@ namespace GalneLor
             xmlFile.Close();
             reader.Close();
             msReader.Close();
+            fs.Close();
             if (string.IsNullOrEmpty(hash))
             {
                 //check config date and see if trial is up
@@ -238,8 +239,6 @@ namespace GalneLor
             xmlFile.Close();
             msWriter.Close();
             fs.Close();
-            //close store
-            file.Close();
             //store date in reg
             RegistryKey reg = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\\Prinonex\\AdUnlocker");
             reg.SetValue("InstallDate", installdate.ToString("MM/dd/yyyy"));
