@@ -21,9 +21,9 @@ namespace ActivationServer
                 HttpListenerContext context = listener.GetContext();
                 XmlDocument request = new XmlDocument();
                 request.Load(context.Request.InputStream);
+                string programId = Parameter(request, "programId"), activationId = Parameter(request, "activationid");
                 Console.WriteLine("GetHash programId={0} email={1} uniqueid={2} activationid={3} appid={4}",
-                    Parameter(request, "programId"), Parameter(request, "email"), Parameter(request, "uniqueid"),
-                    Parameter(request, "activationid"), Parameter(request, "appid"));
+                    programId, Parameter(request, "email"), Parameter(request, "uniqueid"), activationId, Parameter(request, "appid"));
 
                 context.Response.ContentType = "text/xml; charset=utf-8";
                 XmlTextWriter response = new XmlTextWriter(context.Response.OutputStream, new UTF8Encoding(false));
@@ -36,8 +36,7 @@ namespace ActivationServer
                 response.WriteStartElement("GetHashResponse");
                 response.WriteStartElement("return");
                 response.WriteAttributeString("type", "http://www.w3.org/2001/XMLSchema-instance", "xsd:string");
-                response.WriteString("ERROR:Activation id " + Parameter(request, "activationid")
-                    + " is not valid for program " + Parameter(request, "programId") + ".");
+                response.WriteString("ERROR:Activation id " + activationId + " is not valid for program " + programId + ".");
                 response.WriteEndDocument();
                 response.Close();
             }
