@@ -300,11 +300,11 @@ namespace GalneLor
             IsolatedStorageFile Store = IsolatedStorageFile.GetUserStoreForDomain();
             //get config file to add email and hash
             IsolatedStorageFileStream fs = new IsolatedStorageFileStream(dllFile, FileMode.Open, Store);
-            MemoryStream msWriter = DecryptFile(fs);
+            MemoryStream msReader = DecryptFile(fs);
             //working memory doc
             XmlDocument doc = new XmlDocument();
-            msWriter.Position = 0;
-            doc.Load(msWriter);
+            msReader.Position = 0;
+            doc.Load(msReader);
 
             //add hash
             //get hash element
@@ -318,7 +318,7 @@ namespace GalneLor
 
 
             //release decrypted stream
-            msWriter.Close();
+            msReader.Close();
 
             //save doc to memory stream
             MemoryStream ms = new MemoryStream();
